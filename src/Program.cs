@@ -157,6 +157,7 @@ namespace Server
 			{
 				bool checkExit = false;
 				String userInput = Console.ReadLine();
+				CmdSystem.AddLog(userInput);
 				// Exact commands set checkExit, which keeps the prefix checks below from reporting
 				// them as unknown.
 				switch(userInput)
@@ -165,7 +166,14 @@ namespace Server
 					case "show rooms": server.DebugRoomDisplay(); checkExit = true; break;
 					case "kick": Log.CommandReact("The 'kick' command is supposed to be followed by the nickname of the player you want to kick."); checkExit = true; break;
 					case "say": Log.CommandReact("The 'say' command is supposed to be followed by the message you want to send to all the connected clients."); checkExit = true; break;
-					case "sayroom": Log.CommandReact("The 'say' command is supposed to be followed by the message you want to send to all the connected clients."); checkExit = true; break;
+					case "sayroom": Log.CommandReact("The 'sayroom' command is supposed to be followed by the room number and the message you want to send to the clients inside that room."); checkExit = true; break;
+					case "?": case "log": case "tcpstop": case "udpstop": case "tcpcount": case "tcpstatus": case "udpstatus": case "clearlog": case "clearconsole":
+					{
+						// The program runs no UDP socket, so the UDP words find none to act on.
+						CmdSystem.RunCmd(userInput, server.Listener, null);
+						checkExit = true;
+						break;
+					}
 					case "help":
 					{
 						Log.CommandReact("Available commands:");
@@ -177,6 +185,7 @@ namespace Server
 						Log.CommandReact("dumpscdata *filename* - saves the character/stage usage data gathered during the session to a file");
 						Log.CommandReact("clearscdata - clears the character/stage usage data gathered during the session");
 						Log.CommandReact("quit - shuts the server down");
+						Log.CommandReact("? - lists the socket commands (log, tcpstop, tcpcount, tcpstatus, udpstop, udpstatus, clearlog, clearconsole)");
 						checkExit = true;
 						break;
 					}

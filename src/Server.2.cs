@@ -370,16 +370,16 @@ namespace Server
                 Console.WriteLine("Leader:");
                 Console.ForegroundColor = ConsoleColor.Gray;
                 if (Players.ContainsKey(Rooms[Key].Leader))
-                    Console.WriteLine(String.Format("- Player '{0}' (ID {1})", Players[Rooms[Key].Leader], Rooms[Key].Leader));
+                    Console.WriteLine(String.Format("- Player '{0}' (ID {1})", Players[Rooms[Key].Leader].Nickname, Rooms[Key].Leader));
                 else
                     Console.WriteLine(String.Format("- Nonexistent player {0}", Rooms[Key].Leader));
                 Console.ResetColor();
 
                 Console.WriteLine("Members:");
                 Console.ForegroundColor = ConsoleColor.Gray;
-                for (int i = 0; i < Rooms[Key].Members.Count; i++)
-                    Console.WriteLine(String.Format("- Player '{0}' (ID {1}, {2})", Rooms[Key].Members[i].Nickname, Rooms[Key].Members[i].Id,
-                                                   Rooms[Key].Members[i].CharList()));
+                foreach (Player member in Rooms[Key].Members.Values)
+                    Console.WriteLine(String.Format("- Player '{0}' (ID {1}, {2})", member.Nickname, member.Id,
+                                                   member.CharList()));
                 Console.ResetColor();
 
                 Console.WriteLine("Players:");

@@ -57,8 +57,8 @@ namespace Server{
 		//Closes all connections kept by the listener (also used by TcpListenerSocket to stop accepting).
 		public void TcpListenerClose()
 		{
-			// SocketId stays -1 until BindSocket has returned, so a listener that was never bound
-			// does nothing here.
+			// SocketId stays -1 until BindSocket has returned and is -1 again once closed, so a
+			// listener that was never bound or is already closed does nothing here.
 			if(SocketId < 0) return;
 			// Stopping the listener and clearing Status ends the TcpAccept loop at its next check.
 			ServerHandle.Stop();
@@ -72,7 +72,7 @@ namespace Server{
 				client.Value.ClientHandle.Close();
 				client.Value.Connected = false;
 			}
-			SocketId = 0;
+			SocketId = -1;
 		}
 		
 		public long SocketId = -1;				//The ID number to represent this socket object.
@@ -87,9 +87,8 @@ namespace Server{
 			Server = server;
 			try
 			{
-				// Everything runs inside the try, so a failure at any step, such as
-				// IPAddress.Parse rejecting the address text, returns quietly with the fields set
-				// so far.
+				// A failure at any step, such as IPAddress.Parse rejecting the address text or the
+				// port being taken, is thrown on to the caller.
 				SocketId = SocketSystem.BindSocket();
 				Status = true;
 				MaxClients = myMaxClients;
@@ -113,7 +112,7 @@ namespace Server{
 			}
 			catch(Exception)
 			{
-				return;
+				throw;
 			}
 		}
 		
