@@ -754,6 +754,9 @@ namespace Server
                                 {
                                     p.SentReports = Math.Max(p.SentReports - readyCount * 2, 0);
                                 }
+                                //Kick a member whose reports reach the limit
+                                if (Members.ContainsKey(p.Id) && IllegalValue(medTable, p) >= ReportValueNeededToKick)
+                                    RemoveMember(p.Id, true);
                             }
                         }
                     }

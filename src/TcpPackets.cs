@@ -435,9 +435,9 @@ namespace Server
                         for (int j = 0; j < tPlayer.Character.Count; j++)
                         {
                             tPlayer.Room.MatchPlayer(tPlayer.Id, j).GameReady = true;
-                            Log.Info3($"Room {tPlayer.Room.Id} - Player {tPlayer.Room.MatchPlayer(tPlayer.Id, j)} ready for match start");
+                            Log.Info3($"Room {tPlayer.Room.Id} - Player {tPlayer.Room.MatchPlayer(tPlayer.Id, j).Character} ready for match start");
                         }
-                        Log.Info2($"Client ${myClient.PlayerId} (${tPlayer.Nickname}) declared game start readiness! Winner {tPlayer.Winner}");
+                        Log.Info2($"Client {myClient.PlayerId} ({tPlayer.Nickname}) declared game start readiness! Winner {tPlayer.Winner}");
                         break;
                     // Send Updated Player Data
                     case 12:
@@ -586,7 +586,7 @@ namespace Server
                             }
                         }
                         tPlayer.Room.UpdateMe = true;
-                        Log.Info2($"Client ${myClient.PlayerId} (${tPlayer.Nickname}) declared match finish! Winner {tPlayer.Winner}");
+                        Log.Info2($"Client {myClient.PlayerId} ({tPlayer.Nickname}) declared match finish! Winner {tPlayer.Winner}");
                         kickPlayer = true;
                         break;
                     // Receive game setting
