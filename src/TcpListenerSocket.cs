@@ -60,10 +60,13 @@ namespace Server{
 			// SocketId stays -1 until BindSocket has returned and is -1 again once closed, so a
 			// listener that was never bound or is already closed does nothing here.
 			if(SocketId < 0) return;
+			// The id is released before Status is cleared, so when the TcpAccept loop sees Status
+			// cleared and runs this again, it finds the listener already closed.
+			SocketSystem.UnbindSocket(SocketId);
+			SocketId = -1;
 			// Stopping the listener and clearing Status ends the TcpAccept loop at its next check.
 			ServerHandle.Stop();
 			Status = false;
-			SocketSystem.UnbindSocket(SocketId);
 			// Closing each stream and handle and clearing Connected makes every ClientHandle loop
 			// leave at its next tick and run its teardown.
 			foreach(KeyValuePair<long, TcpClientSocket> client in ClientList)
@@ -72,7 +75,6 @@ namespace Server{
 				client.Value.ClientHandle.Close();
 				client.Value.Connected = false;
 			}
-			SocketId = -1;
 		}
 		
 		public long SocketId = -1;				//The ID number to represent this socket object.

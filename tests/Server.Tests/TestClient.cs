@@ -2,6 +2,7 @@
 // reads the server's framed packets, and a host that builds a Server as Program does.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -125,7 +126,7 @@ namespace Server.Tests
 
     public sealed class Host : IDisposable
     {
-        public const string Version = "PowerBomberman0.7.7c";
+        public string Version => Server.SupportedVersions.First();
         public readonly int Port = FreePort();
         public readonly GameServer Server;
 
@@ -146,11 +147,11 @@ namespace Server.Tests
             return port;
         }
 
-        public static TestClient Register(int port, string nick, params string[] characters)
+        public static TestClient Register(int port, string version, string nick, params string[] characters)
         {
             var c = new TestClient(port);
-            if (characters.Length == 0) characters = new[] { "abomber" };
-            var m = new Msg(2).Str(Version).Str(nick).U8(characters.Length);
+            if (characters.Length == 0) characters = new[] { "ahero" };
+            var m = new Msg(2).Str(version).Str(nick).U8(characters.Length);
             foreach (string ch in characters) m.Str(ch);
             c.Send(m);
             var r = c.Expect(2);
@@ -160,7 +161,7 @@ namespace Server.Tests
             return c;
         }
 
-        public TestClient Player(string nick, params string[] characters) => Register(Port, nick, characters);
+        public TestClient Player(string nick, params string[] characters) => Register(Port, Version, nick, characters);
 
         public static int Room(TestClient leader, string name = "room", int max = 4, string password = "")
         {
@@ -185,6 +186,10 @@ namespace Server.Tests
         {
             Server.TimeoutControlStatus = false;
             Server.Close();
+            // The clients close on their own threads and hand their ids back to the static
+            // SocketSystem, which is not safe to share with the next test's server meanwhile.
+            Eventually(() => Server.Listener.ClientList.IsEmpty);
+            Thread.Sleep(100);
         }
     }
 }
