@@ -26,9 +26,9 @@ namespace Server.Tests
 
         public void Dispose()
         {
+            host.Dispose();
             a.Dispose();
             b.Dispose();
-            host.Dispose();
         }
 
         void BothGameReady()
