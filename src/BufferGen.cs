@@ -185,8 +185,8 @@ namespace Server
                     newBuffer.WriteStr2(sortedRooms[j].Name);
                     newBuffer.WriteStr2(sortedRooms[j].Creator);
 
-                    // Writes 0 only for a room in the Lobby state that is not Locked; any other state, or
-                    // a locked room, writes 1.
+                    // Writes 0 only for a room in the Lobby state and not Locked; any other state,
+                    // or a locked room, writes 1.
                     if (sortedRooms[j].State == RoomState.Lobby && !sortedRooms[j].Locked)
                     {
                         newBuffer.Writeu8(0);
