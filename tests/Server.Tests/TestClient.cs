@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Server;
 using Xunit;
 using GameServer = Server.Server;
 
