@@ -143,7 +143,7 @@ namespace Server{
 		//The characters, then a 0 byte.
 		public void WriteStr(string myText)
 		{
-			WriteChars(myText, myText.Length);
+			WriteChars(myText);
 			Writeu8(0);
 		}
 
@@ -151,7 +151,7 @@ namespace Server{
 		public void WriteStr2(string myText)
 		{
 			Writeu8((byte)myText.Length);
-			WriteChars(myText, myText.Length);
+			WriteChars(myText);
 		}
 
 		//A field of exactly myLength bytes: the text, cut to fit, then zeros.
@@ -160,9 +160,9 @@ namespace Server{
 			for(int i = 0; i < myLength; i++) Writeu8(i < myText.Length ? (byte)myText[i] : (byte)0);
 		}
 
-		private void WriteChars(string myText, int myLength)
+		private void WriteChars(string myText)
 		{
-			for(int i = 0; i < myLength; i++) Writeu8((byte)myText[i]);
+			foreach(char c in myText) Writeu8((byte)c);
 		}
 
 		//The value, then its bitwise complement as a check byte.
