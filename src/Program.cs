@@ -157,6 +157,8 @@ namespace Server
 			{
 				bool checkExit = false;
 				String userInput = Console.ReadLine();
+				// Standard input closed or at its end shuts the server down as quit does.
+				if(userInput == null) break;
 				CmdSystem.AddLog(userInput);
 				// Exact commands set checkExit, which keeps the prefix checks below from reporting
 				// them as unknown.
@@ -245,11 +247,12 @@ namespace Server
 				else if(userInput.StartsWith("sayroom "))
 				{
 					// Example: "sayroom 3 hello" leaves "room 3 hello". The first run of digits
-					// gives num "3", and restart is 6, the index of the first non-digit after it.
+					// gives num "3", and restart is 6, the index of the first non-digit after it (the
+					// length of the text when the number ends it, which leaves no message).
 					string s = userInput.Remove(0, 4);
 					string num = String.Empty;
 					bool readingNum = false;
-					int restart = 0;
+					int restart = s.Length;
 					for(int i = 0; i < s.Length; i++)
 					{
 						if(Char.IsDigit(s[i]))

@@ -42,6 +42,8 @@ namespace Server.Tests
 
         public void Type(string line) => process.StandardInput.WriteLine(line);
 
+        public void CloseInput() => process.StandardInput.Close();
+
         // Waits for the text in the output after what earlier waits have seen; returns what came before it.
         public string WaitFor(string text)
         {
@@ -290,6 +292,12 @@ namespace Server.Tests
             Assert.True(p.Exited());
             string end = p.WaitFor("Operation finished\nRunning time: ");
             Assert.DoesNotContain("Unhandled exception", end);
+
+            using var unattended = new ServerProcess();
+            unattended.Ready();
+            unattended.CloseInput(); // the end of standard input closes it as quit does
+            Assert.True(unattended.Exited());
+            unattended.WaitFor("Operation finished\nRunning time: ");
         }
     }
 }
