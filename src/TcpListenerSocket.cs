@@ -127,12 +127,13 @@ namespace Server{
 				Thread.Sleep(5);
 				
 				//Add new clients instances to the client list and fork new ClientHandle threads.
+				TcpClientSocket NewClient = null;
 				try
 				{
 					if(ServerHandle.Pending())
 					{
 						Log.Info("A client has been accepted.");
-						TcpClientSocket NewClient = new TcpClientSocket(Server, BufferReadSize, BufferWriteSize, BufferAlignment, PacketHeader);
+						NewClient = new TcpClientSocket(Server, BufferReadSize, BufferWriteSize, BufferAlignment, PacketHeader);
 						NewClient.ClientHandle = ServerHandle.AcceptTcpClient();
 						// A zero-second linger makes Close reset the connection at once and drop
 						// unsent data; NoDelay sends small packets without Nagle batching.
@@ -145,11 +146,21 @@ namespace Server{
 						ThreadPool.QueueUserWorkItem((object myThread) => { ClientHandle(NewClient); });
 					}
 				}
-				catch(Exception)
+				catch(Exception e)
 				{
-					// Any accept failure ends the loop, and TcpListenerClose then shuts down the
-					// listener and every client.
-					Status = false;
+					// A failure with one peer drops that peer alone and releases its id. Any other
+					// failure, such as Pending on a stopped listener, ends the loop, and
+					// TcpListenerClose then shuts down the listener and every client.
+					if(NewClient != null)
+					{
+						Log.Warn("Failed to accept a client: " + e.Message);
+						SocketSystem.UnbindSocket(NewClient.SocketId);
+						NewClient.ClientHandle?.Close();
+					}
+					else
+					{
+						Status = false;
+					}
 				}
 			}
 			TcpListenerClose();
@@ -169,7 +180,7 @@ namespace Server{
 						MyClient.ReadBuffer.Reset();
 						MyClient.WriteBuffer.Reset();
 						AvailableBytes = Math.Min(MyClient.ClientHandle.Available, MyClient.ReadBuffer.Buffer.Length);
-						MyClient.DataStream.Read(MyClient.ReadBuffer.Buffer, 0, MyClient.ReadBuffer.Buffer.Length);
+						AvailableBytes = MyClient.DataStream.Read(MyClient.ReadBuffer.Buffer, 0, AvailableBytes);
 						TcpPackets.TcpPacketRead(MyClient, this, AvailableBytes);
 						TcpPackets.TcpPacketSend(MyClient, this);
 					}
@@ -218,16 +229,18 @@ namespace Server{
 					myClient.WriteBuffer.SendTcpRaw(myClient.DataStream);
 					
 					//We now wait for the client's response to get flushed back - presumably the same message:
-					while(!myClient.DataStream.DataAvailable)
+					while(!myClient.DataStream.DataAvailable && myClient.Connected)
 					{
-						// Polls every 25 ms until the client's reply arrives; the reply is read
-						// into ReadBuffer and its content is not checked.
+						// Polls every 25 ms until the client's reply arrives, or until Connected is
+						// cleared, as the timeout control does for a client that stays silent; the
+						// reply is read into ReadBuffer and its content is not checked.
 						Thread.Sleep(25);
 					}
 					myClient.ReadBuffer.Reset();
 					AvailableBytes = Math.Min(myClient.ClientHandle.Available, myClient.ReadBuffer.Buffer.Length);
-					// Reads only the bytes already received, capped at the buffer length.
-					myClient.DataStream.Read(myClient.ReadBuffer.Buffer, 0, AvailableBytes);
+					// Reads only the bytes already received, capped at the buffer length; with none,
+					// when the wait ended without a reply, nothing is read, as an empty read would block.
+					if(AvailableBytes > 0) myClient.DataStream.Read(myClient.ReadBuffer.Buffer, 0, AvailableBytes);
 					
 					//The interface now sends a series of necessary magic constants as expected by the client.
 					myClient.WriteBuffer.Reset();
@@ -262,10 +275,10 @@ namespace Server{
 							{
 								myClient.ReadBuffer.Reset();
 								// Example: 300 bytes waiting and a 131072-byte buffer give
-								// AvailableBytes 300, which TcpPacketRead takes as the valid
-								// length.
+								// AvailableBytes 300; only the bytes read are taken as the valid
+								// length, and any that arrive meanwhile wait for the next read.
 								AvailableBytes = myClient.ClientHandle.Available < myClient.ReadBuffer.Buffer.Length ? myClient.ClientHandle.Available : myClient.ReadBuffer.Buffer.Length;
-								myClient.DataStream.Read(myClient.ReadBuffer.Buffer, 0, myClient.ReadBuffer.Buffer.Length);
+								AvailableBytes = myClient.DataStream.Read(myClient.ReadBuffer.Buffer, 0, AvailableBytes);
 								TcpPackets.TcpPacketRead(myClient, this, AvailableBytes);
 							}
 							// All waiting input is parsed before one send pass, so replies
@@ -291,57 +304,75 @@ namespace Server{
 			}
 			else
 			{
-				//Too many players - let us kick you.
-				//Send connect message:
-				myClient.WriteBuffer.Reset();
-				// A refused client still gets the full handshake, so it is in a state to read the
-				// 0xF8, 0 refusal that follows.
-				myClient.WriteBuffer.SetPeek(0);
-				myClient.WriteBuffer.WriteStr("GM:Studio-Connect");
-				myClient.WriteBuffer.SendTcpRaw(myClient.DataStream);
-				
-				while(!myClient.DataStream.DataAvailable)
+				try
 				{
-					Thread.Sleep(25);
+					//Too many players - let us kick you.
+					//Send connect message:
+					myClient.WriteBuffer.Reset();
+					// A refused client still gets the full handshake, so it is in a state to read the
+					// 0xF8, 0 refusal that follows.
+					myClient.WriteBuffer.SetPeek(0);
+					myClient.WriteBuffer.WriteStr("GM:Studio-Connect");
+					myClient.WriteBuffer.SendTcpRaw(myClient.DataStream);
+				
+					while(!myClient.DataStream.DataAvailable && myClient.Connected)
+					{
+						Thread.Sleep(25);
+					}
+					myClient.ReadBuffer.Reset();
+					AvailableBytes = Math.Min(myClient.ClientHandle.Available, myClient.ReadBuffer.Buffer.Length);
+					if(AvailableBytes > 0) myClient.DataStream.Read(myClient.ReadBuffer.Buffer, 0, AvailableBytes);
+				
+					myClient.WriteBuffer.Reset();
+					myClient.WriteBuffer.SetPeek(0);
+					myClient.WriteBuffer.Writeu32(0xDEAFBEAD);
+					myClient.WriteBuffer.Writeu32(0xF00DBEEB);
+					myClient.WriteBuffer.Writeu32(12);
+					myClient.WriteBuffer.SendTcpRaw(myClient.DataStream);
+				
+					myClient.WriteBuffer.SetPeek(0);
+					myClient.WriteBuffer.Writeu8(0xF8);
+					myClient.WriteBuffer.Writeu8(0);
+					myClient.WriteBuffer.SendTcp(myClient.DataStream);
+					// The 500 ms pause gives the notice time to leave before the zero-linger close
+					// discards unsent data.
+					Thread.Sleep(500);
 				}
-				myClient.ReadBuffer.Reset();
-				AvailableBytes = Math.Min(myClient.ClientHandle.Available, myClient.ReadBuffer.Buffer.Length);
-				myClient.DataStream.Read(myClient.ReadBuffer.Buffer, 0, AvailableBytes);
-				
-				myClient.WriteBuffer.Reset();
-				myClient.WriteBuffer.SetPeek(0);
-				myClient.WriteBuffer.Writeu32(0xDEAFBEAD);
-				myClient.WriteBuffer.Writeu32(0xF00DBEEB);
-				myClient.WriteBuffer.Writeu32(12);
-				myClient.WriteBuffer.SendTcpRaw(myClient.DataStream);
-				
-				myClient.WriteBuffer.SetPeek(0);
-				myClient.WriteBuffer.Writeu8(0xF8);
-				myClient.WriteBuffer.Writeu8(0);
-				myClient.WriteBuffer.SendTcp(myClient.DataStream);
-				// The 500 ms pause gives the notice time to leave before the zero-linger close
-				// discards unsent data.
-				Thread.Sleep(500);
+				catch(Exception e)
+				{
+					// A connection that drops during the refusal only ends it; the teardown below
+					// still runs.
+					Log.Warn(string.Format("Client {0} could not be refused: {1}", myClient.Id, e.Message));
+				}
 			}
 			
-			//Since this is not automated or Connect-related, send the inactivity notification to the player:
-			if(myClient.InactivityBoot)
+			// A notice that cannot be sent on a dropped connection is skipped, and the teardown
+			// below still runs.
+			try
 			{
-				// The inactivity notice (0xF8, 2) takes precedence over the manual-kick notice
-				// when both flags are set.
-				myClient.WriteBuffer.SetPeek(0);
-				myClient.WriteBuffer.Writeu8(0xF8);
-				myClient.WriteBuffer.Writeu8(2);
-				myClient.WriteBuffer.SendTcp(myClient.DataStream);
-				Thread.Sleep(500);
+				//Since this is not automated or Connect-related, send the inactivity notification to the player:
+				if(myClient.InactivityBoot)
+				{
+					// The inactivity notice (0xF8, 2) takes precedence over the manual-kick notice
+					// when both flags are set.
+					myClient.WriteBuffer.SetPeek(0);
+					myClient.WriteBuffer.Writeu8(0xF8);
+					myClient.WriteBuffer.Writeu8(2);
+					myClient.WriteBuffer.SendTcp(myClient.DataStream);
+					Thread.Sleep(500);
+				}
+				else if(myClient.ManualBoot)
+				{
+					myClient.WriteBuffer.SetPeek(0);
+					// A manual kick is announced by the single byte 0xFC.
+					myClient.WriteBuffer.Writeu8(0xFC);
+					myClient.WriteBuffer.SendTcp(myClient.DataStream);
+					Thread.Sleep(500);
+				}
 			}
-			else if(myClient.ManualBoot)
+			catch(Exception e)
 			{
-				myClient.WriteBuffer.SetPeek(0);
-				// A manual kick is announced by the single byte 0xFC.
-				myClient.WriteBuffer.Writeu8(0xFC);
-				myClient.WriteBuffer.SendTcp(myClient.DataStream);
-				Thread.Sleep(500);
+				Log.Warn(string.Format("Client {0} could not be sent its notice: {1}", myClient.Id, e.Message));
 			}
 			
 			

@@ -229,6 +229,10 @@ namespace Server.Tests
             p.WaitFor("Kicked the player alice.");
             a.Expect(0xFC);
             Assert.True(a.Closed());
+            using var b = p.Player("bob");
+            b.Reset(); // gone before the server notices
+            p.Type("kick bob");
+            p.WaitFor("Kicked the player bob.");
             p.Type("kick zed");
             p.WaitFor("Failed to kick the player zed.");
             p.Type("quit");

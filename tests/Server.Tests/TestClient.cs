@@ -104,6 +104,13 @@ namespace Server.Tests
 
         public void Dispose() => tcp.Dispose();
 
+        // Drops the connection with a reset, as a client that vanishes does.
+        public void Reset()
+        {
+            tcp.LingerState = new LingerOption(true, 0);
+            tcp.Close();
+        }
+
         // Message 8: four fixed values and the leader, then each of the 12 slots as
         // "id character team,louie,heart,bomb,fire,speed ready", null when empty.
         public static string[] Slots(BinaryReader state)
