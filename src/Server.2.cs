@@ -123,31 +123,35 @@ namespace Server
                     RemoveIDs.Clear();
 
                     // kill empty rooms
-                    foreach (int Key in Rooms.Keys)
+                    // client threads add rooms and RoomNumber removes them, so the rooms are locked
+                    lock (Rooms)
                     {
-                        if (Rooms[Key].State == RoomState.Dead || Rooms[Key].Members.Count == 0)
+                        foreach (int Key in Rooms.Keys)
                         {
-                            RemoveRooms.Add(Key);
-                            continue;
-                        }
-                        bool found = false; // if found at least one member of the room in the player list, don't remove the room
-                        foreach (int mKey in Rooms[Key].Members.Keys)
-                        {
-                            if (Players.Keys.Contains(mKey)) // found online player, keep room
+                            if (Rooms[Key].State == RoomState.Dead || Rooms[Key].Members.Count == 0)
                             {
-                                found = true;
-                                break;
+                                RemoveRooms.Add(Key);
+                                continue;
                             }
+                            bool found = false; // if found at least one member of the room in the player list, don't remove the room
+                            foreach (int mKey in Rooms[Key].Members.Keys)
+                            {
+                                if (Players.Keys.Contains(mKey)) // found online player, keep room
+                                {
+                                    found = true;
+                                    break;
+                                }
+                            }
+                            if (!found) // all members missing
+                                RemoveRooms.Add(Key);
                         }
-                        if (!found) // all members missing
-                            RemoveRooms.Add(Key);
-                    }
-                    foreach (int Key in RemoveRooms)
-                    {
-                        Log.Info("Room " + Rooms[Key].Id + " killed");
-                        foreach (int pKey in Rooms[Key].JoinQueue)
-                            Players[pKey].JoinQueue = null;
-                        Rooms.Remove(Key);
+                        foreach (int Key in RemoveRooms)
+                        {
+                            Log.Info("Room " + Rooms[Key].Id + " killed");
+                            foreach (int pKey in Rooms[Key].JoinQueue)
+                                Players[pKey].JoinQueue = null;
+                            Rooms.Remove(Key);
+                        }
                     }
                     RemoveRooms.Clear();
                 }
@@ -292,12 +296,15 @@ namespace Server
         {
             int num = 0;
 
-            foreach (int Key in Rooms.Keys.ToList())
+            lock (Rooms)
             {
-                if (Rooms[Key].State == RoomState.Dead)
-                    Rooms.Remove(Key);
-                else
-                    num++;
+                foreach (int Key in Rooms.Keys.ToList())
+                {
+                    if (Rooms[Key].State == RoomState.Dead)
+                        Rooms.Remove(Key);
+                    else
+                        num++;
+                }
             }
             return num;
         }
@@ -338,9 +345,10 @@ namespace Server
             Console.WriteLine("-- Rooms:");
             Console.ResetColor();
 
-            foreach (int Key in Rooms.Keys)
-                Console.WriteLine(string.Format("Room {0} ({1}) - state {2}, mode {3}, {4} players(s), {5} characters(s)",
-                    Key, Rooms[Key].Name, Rooms[Key].State.ToString(), Rooms[Key].GameRules(), Rooms[Key].Members.Count, Rooms[Key].GamePlayerNum));
+            lock (Rooms)
+                foreach (int Key in Rooms.Keys)
+                    Console.WriteLine(string.Format("Room {0} ({1}) - state {2}, mode {3}, {4} players(s), {5} characters(s)",
+                        Key, Rooms[Key].Name, Rooms[Key].State.ToString(), Rooms[Key].GameRules(), Rooms[Key].Members.Count, Rooms[Key].GamePlayerNum));
 
             Console.ForegroundColor = ConsoleColor.White;
             Console.WriteLine("-- Unregistered players:");
@@ -360,34 +368,37 @@ namespace Server
             Console.WriteLine("-- Rooms:");
             Console.ResetColor();
 
-            foreach (int Key in Rooms.Keys)
+            lock (Rooms)
             {
-                Console.ForegroundColor = ConsoleColor.White;
-                Console.WriteLine(string.Format("Room {0} - state {1}, {2} players(s), {3} characters(s)",
-                    Key, Rooms[Key].State.ToString(), Rooms[Key].Members.Count, Rooms[Key].GamePlayerNum));
-                Console.ResetColor();
-
-                Console.WriteLine("Leader:");
-                Console.ForegroundColor = ConsoleColor.Gray;
-                if (Players.ContainsKey(Rooms[Key].Leader))
-                    Console.WriteLine(String.Format("- Player '{0}' (ID {1})", Players[Rooms[Key].Leader].Nickname, Rooms[Key].Leader));
-                else
-                    Console.WriteLine(String.Format("- Nonexistent player {0}", Rooms[Key].Leader));
-                Console.ResetColor();
-
-                Console.WriteLine("Members:");
-                Console.ForegroundColor = ConsoleColor.Gray;
-                foreach (Player member in Rooms[Key].Members.Values)
-                    Console.WriteLine(String.Format("- Player '{0}' (ID {1}, {2})", member.Nickname, member.Id,
-                                                   member.CharList()));
-                Console.ResetColor();
-
-                Console.WriteLine("Players:");
-                Console.ForegroundColor = ConsoleColor.Gray;
-                for (int i = 0; i < Room.MAX_PLAYERS; i++)
+                foreach (int Key in Rooms.Keys)
                 {
-                    if (Rooms[Key].Players[i] != null)
-                        Console.WriteLine(String.Format("- {0} '{1}' controlled by player {2}", i, Rooms[Key].Players[i].Character, Rooms[Key].Players[i].Id));
+                    Console.ForegroundColor = ConsoleColor.White;
+                    Console.WriteLine(string.Format("Room {0} - state {1}, {2} players(s), {3} characters(s)",
+                        Key, Rooms[Key].State.ToString(), Rooms[Key].Members.Count, Rooms[Key].GamePlayerNum));
+                    Console.ResetColor();
+
+                    Console.WriteLine("Leader:");
+                    Console.ForegroundColor = ConsoleColor.Gray;
+                    if (Players.ContainsKey(Rooms[Key].Leader))
+                        Console.WriteLine(String.Format("- Player '{0}' (ID {1})", Players[Rooms[Key].Leader].Nickname, Rooms[Key].Leader));
+                    else
+                        Console.WriteLine(String.Format("- Nonexistent player {0}", Rooms[Key].Leader));
+                    Console.ResetColor();
+
+                    Console.WriteLine("Members:");
+                    Console.ForegroundColor = ConsoleColor.Gray;
+                    foreach (Player member in Rooms[Key].Members.Values)
+                        Console.WriteLine(String.Format("- Player '{0}' (ID {1}, {2})", member.Nickname, member.Id,
+                                                       member.CharList()));
+                    Console.ResetColor();
+
+                    Console.WriteLine("Players:");
+                    Console.ForegroundColor = ConsoleColor.Gray;
+                    for (int i = 0; i < Room.MAX_PLAYERS; i++)
+                    {
+                        if (Rooms[Key].Players[i] != null)
+                            Console.WriteLine(String.Format("- {0} '{1}' controlled by player {2}", i, Rooms[Key].Players[i].Character, Rooms[Key].Players[i].Id));
+                    }
                 }
             }
             Console.ResetColor();

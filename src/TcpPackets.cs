@@ -266,7 +266,8 @@ namespace Server
                             roomMaxPlayers = 12;
                         Room newRoom = new Room(gServer, roomName, roomPassword, roomMaxPlayers, tPlayer);
                         tPlayer.Room = newRoom;
-                        gServer.Rooms.Add(newRoom.Id, newRoom);
+                        lock (gServer.Rooms)
+                            gServer.Rooms.Add(newRoom.Id, newRoom);
                         myClient.SendQueue.Enqueue(BufferGen.RoomCreationSuccess(gServer, tPlayer, newRoom));
                         RoomMessages.SendState(newRoom);
                         break;
