@@ -903,7 +903,7 @@ namespace Server
                     medTable[elem++] = player.IllegalActivity[i];
             }
             Array.Sort(medTable, 0, elem);
-            int halfOfTheCount = (int)Math.Ceiling(elem * 0.5);
+            int halfOfTheCount = elem / 2;
             return medTable[halfOfTheCount];
         }
 

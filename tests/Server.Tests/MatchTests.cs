@@ -141,6 +141,21 @@ namespace Server.Tests
             Assert.Equal(new byte[] { 2, 0xFD }, r.ReadBytes(2));
             Assert.Equal(b.PlayerId, r.ReadInt32());
             a.Expect(21);
+
+            // Of three, one report is not enough, and those of two are.
+            Host.Eventually(() => host.Server.Rooms[room].State == RoomState.Lobby);
+            using var c = host.Player("carol");
+            Host.Join(b, room);
+            Host.Join(c, room);
+            a.Send(new Msg(10));
+            c.Send(new Msg(11));
+            BothGameReady();
+            int slot = Array.FindIndex(host.Server.Rooms[room].Players, p => p != null && p.Id == b.PlayerId);
+            report = new Msg(32).U8(0xFF, 8, 122, 8, 1, slot, 0, 5);
+            a.Send(report);
+            for (int i = 0; i < 70; i++) Assert.NotEqual(16, b.Receive()[0]);
+            c.Send(report);
+            Assert.Equal(new byte[] { 2, 0xFD }, b.Expect(16).ReadBytes(2));
         }
     }
 }
