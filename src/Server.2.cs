@@ -313,6 +313,7 @@ namespace Server
         public void Close()
         {
             Log.Info2("Closing listener socket.");
+            TimeoutControlStatus = false;
             Players.Clear();
 
             if (Listener != null)

@@ -53,7 +53,9 @@ namespace Server
                         // Message closed
                         if (myClient.KillerCombo >= 4 || myClient.KillerCombo2 >= 8)
                         {
-                            TcpMessageRead(myClient, myServer, myClient.MessageBuffer.GetPeek() - 3);
+                            // The byte that closes the message is not stored, so what is cut off is the
+                            // three 7F before a fourth, or the 7F bytes and seven zeros before an eighth zero.
+                            TcpMessageRead(myClient, myServer, myClient.MessageBuffer.GetPeek() - (myClient.KillerCombo >= 4 ? 3 : myClient.KillerCombo + 7));
                             myClient.KillerCombo = 0;
                             myClient.KillerCombo2 = 0;
                             break;
@@ -66,6 +68,7 @@ namespace Server
                             else
                             {
                                 Log.Warn($"Client {myClient.Id} reached message buffer overflow!");
+                                myClient.MessageBuffer.Reset();
                                 break;
                             }
                         }
@@ -485,7 +488,7 @@ namespace Server
                                     newPack.special.Add(subData);
                                     buffer.Reads16();
                                 }
-                                tPlayer.Room.MatchPlayer(tPlayer.Id, charId).Update.Enqueue(newPack);
+                                tPlayer.Room.MatchPlayer(tPlayer.Id, charId)?.Update.Enqueue(newPack);
                             }
                         }
                         break;
