@@ -162,13 +162,13 @@ namespace Server
         
         public void UpdateMember(int id)
         {
-            int temp = 0;
+            int characterIndex = 0;
             for (int i = 0; i < MAX_PLAYERS; i++)
             {
-                if ((Players[i] != null) && (Players[i].Id == id) && (temp < Members[id].Character.Count))
+                if ((Players[i] != null) && (Players[i].Id == id) && (characterIndex < Members[id].Character.Count))
                 {
-                    Players[i].Character = Members[id].Character[temp];
-                    temp++;
+                    Players[i].Character = Members[id].Character[characterIndex];
+                    characterIndex++;
                 }
             }
             RoomMessages.SendState(this);
@@ -402,7 +402,7 @@ namespace Server
             Server.SendToRoom(buffer, this);
         }
 
-        public void SendIntermissionnReady()
+        public void SendIntermissionReady()
         {
             ByteBuffer buffer = Server.CreateBuffer();
             buffer.Writeu8(22);
@@ -528,10 +528,8 @@ namespace Server
                 }
             }
         }
-        public void SendGameUpdate(ByteBuffer buffer, Random random, PlayerUpdate playerUpdateBuffer, List<short> specialBuffer, bool[] accept)
+        public void SendGameUpdate(ByteBuffer buffer, Random random, PlayerUpdate update, List<short> special, bool[] accept)
         {
-            PlayerUpdate update = playerUpdateBuffer;
-            List<short> special = specialBuffer;
             buffer.Reset();
             buffer.Writeu8(12);
             buffer.Writes8(27);
@@ -665,14 +663,14 @@ namespace Server
             {
                 player.Winner = -2;
             }
-            foreach (RoomPlayer window in Players)//Entirely clear all pending packets for safety
+            foreach (RoomPlayer player in Players)//Entirely clear all pending packets for safety
             {
-                if (window != null)
+                if (player != null)
                 {
                     while (true)
                     {
-                        window.Update.TryDequeue(out update);
-                        if (window.Update.Count == 0)
+                        player.Update.TryDequeue(out update);
+                        if (player.Update.Count == 0)
                             break;
                     }
                 }
@@ -840,7 +838,7 @@ namespace Server
                     try { if (player != null) DataLog.RegisterCharacter(player.Character, false, true); } catch (Exception) { }
                 }
             }
-            else if ((LastWinner >= 0) && (LastWinner < 12))
+            else if ((LastWinner >= 0) && (LastWinner < MAX_PLAYERS))
             {
                 Log.Info2($"Room {Id} ({Name}) match finished - player {LastWinner} (or her/his team) has won!");
                 try { DataLog.RegisterStage(Settings.ruleset, Settings.stage, Settings.stageRoom, false); } catch (Exception) { }
@@ -917,7 +915,7 @@ namespace Server
                 {
                     if (JoinQueue.Count == 0)
                         return;
-                    int id = (int)JoinQueue[0];
+                    int id = JoinQueue[0];
                     if (Server.Players.ContainsKey(id) && GamePlayerNum + Server.Players[id].Character.Count > MaxPlayers)
                         return;//No free space (not just for the first player, but the first player can join and it will fill everything up)
                     JoinQueue.RemoveAt(0);

@@ -641,7 +641,7 @@ namespace Server
                         if (tPlayer.Room.State == RoomState.Lobby)
                             tPlayer.Room.SendReady();
                         else
-                            tPlayer.Room.SendIntermissionnReady();
+                            tPlayer.Room.SendIntermissionReady();
                         break;
                     // Receive match handicaps
                     case 20:
@@ -744,7 +744,7 @@ namespace Server
                             currentPlayer.IntermissionReady = true;
                         else
                             currentPlayer.IntermissionReady = false;
-                        tPlayer.Room.SendIntermissionnReady();
+                        tPlayer.Room.SendIntermissionReady();
                         kickPlayer = true;
                         break;
                     // Lobby and start timer
