@@ -34,8 +34,8 @@ namespace Server{
 		public byte HeaderId;				//The header in a packet to determine it's origin.
 
 		public bool Connected = true;		//A flag for the state of connection to ClientHandle.
-		public byte KillerCombo;			//For quick exiting of connections (thread kill).
-		public byte KillerCombo2;			//For second preventing wrong disconnects.
+		public byte TerminatorMarks;		//The 0x7F bytes read in a row; four end a message.
+		public byte TerminatorZeros;		//The zeros read after two or more 0x7F; eight end a message.
 		public int TimeoutTicks;			//For measuring inactivity time.
 		public int ExTimeoutTicks = 0;		//For preventing bad client thread exit if we can catch it in time.
 		/// <summary>

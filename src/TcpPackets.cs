@@ -1,10 +1,6 @@
 using System;
 using System.Threading;
-using System.Net.Sockets;
 using System.Collections.Generic;
-
-using IniParser;
-using IniParser.Model;
 
 namespace Server
 {
@@ -42,22 +38,22 @@ namespace Server
                         byte trailingByte = myClient.ReadBuffer.Readu8();
                         // Detect closing terminator
                         if (trailingByte == 0x7f)
-                            myClient.KillerCombo += 1;
-                        else if (trailingByte == 0x00 && myClient.KillerCombo >= 2)
-                            myClient.KillerCombo2 += 1;
+                            myClient.TerminatorMarks += 1;
+                        else if (trailingByte == 0x00 && myClient.TerminatorMarks >= 2)
+                            myClient.TerminatorZeros += 1;
                         else
                         {
-                            myClient.KillerCombo = 0;
-                            myClient.KillerCombo2 = 0;
+                            myClient.TerminatorMarks = 0;
+                            myClient.TerminatorZeros = 0;
                         }
                         // Message closed
-                        if (myClient.KillerCombo >= 4 || myClient.KillerCombo2 >= 8)
+                        if (myClient.TerminatorMarks >= 4 || myClient.TerminatorZeros >= 8)
                         {
                             // The byte that closes the message is not stored, so what is cut off is the
                             // three 7F before a fourth, or the 7F bytes and seven zeros before an eighth zero.
-                            TcpMessageRead(myClient, myServer, myClient.MessageBuffer.GetPeek() - (myClient.KillerCombo >= 4 ? 3 : myClient.KillerCombo + 7));
-                            myClient.KillerCombo = 0;
-                            myClient.KillerCombo2 = 0;
+                            TcpMessageRead(myClient, myServer, myClient.MessageBuffer.GetPeek() - (myClient.TerminatorMarks >= 4 ? 3 : myClient.TerminatorMarks + 7));
+                            myClient.TerminatorMarks = 0;
+                            myClient.TerminatorZeros = 0;
                             break;
                         }
                         // Add trailing byte
@@ -175,9 +171,9 @@ namespace Server
                         }
                         for (int j = 0; j < playerCharNum; j++)
                         {
-                            int strLen2 = buffer.Readu8();
+                            int charNameLength = buffer.Readu8();
                             string tempChar = "";
-                            for (int i = 0; i < strLen2; i++)
+                            for (int i = 0; i < charNameLength; i++)
                                 tempChar += (char)buffer.Readu8();
                             newPlayer.Character.Add(tempChar);
                         }
@@ -265,8 +261,8 @@ namespace Server
                         int roomMaxPlayers = buffer.Readu8();
                         if (roomMaxPlayers < 2)
                             roomMaxPlayers = 2;
-                        if (roomMaxPlayers > 12)
-                            roomMaxPlayers = 12;
+                        if (roomMaxPlayers > Room.MAX_PLAYERS)
+                            roomMaxPlayers = Room.MAX_PLAYERS;
                         Room newRoom = new Room(gServer, roomName, roomPassword, roomMaxPlayers, tPlayer);
                         tPlayer.Room = newRoom;
                         lock (gServer.Rooms)
@@ -406,9 +402,9 @@ namespace Server
                         tPlayer.Character.Clear();
                         for (int j = 0; j < newCharNum; j++)
                         {
-                            int strLen3 = buffer.Readu8();
+                            int charNameLength = buffer.Readu8();
                             string tempChar = "";
-                            for (int i = 0; i < strLen3; i++)
+                            for (int i = 0; i < charNameLength; i++)
                                 tempChar += (char)buffer.Readu8();
                             tPlayer.Character.Add(tempChar);
                         }
@@ -574,19 +570,19 @@ namespace Server
                             kickPlayer = true;
                             break;
                         }
-                        sbyte tempStateA = buffer.Reads8();
-                        if (!buffer.Reads8Safety(tempStateA))
+                        sbyte winner = buffer.Reads8();
+                        if (!buffer.Reads8Safety(winner))
                         {
                             kickPlayer = true;
                             break;
                         }
-                        tPlayer.Winner = tempStateA;
-                        byte tempStateB = buffer.Readu8();
-                        if (tPlayer.Room.Leader == tPlayer.Id && tempStateB > 0)
+                        tPlayer.Winner = winner;
+                        byte forWholeRoom = buffer.Readu8();
+                        if (tPlayer.Room.Leader == tPlayer.Id && forWholeRoom > 0)
                         {
-                            foreach (Player roomMm in tPlayer.Room.Members.Values)
+                            foreach (Player member in tPlayer.Room.Members.Values)
                             {
-                                roomMm.Winner = tPlayer.Winner;
+                                member.Winner = tPlayer.Winner;
                             }
                         }
                         tPlayer.Room.UpdateMe = true;
@@ -983,8 +979,8 @@ namespace Server
                 buffer.SetPeek(0);
                 while (buffer.GetPeek() < endPosition)
                 {
-                    byte extracted2 = buffer.Readu8();
-                    breakdown += $"{extracted2},";
+                    byte messageByte = buffer.Readu8();
+                    breakdown += $"{messageByte},";
                 }
                 Log.Warn(breakdown);
             }
