@@ -87,38 +87,31 @@ namespace Server{
 		public TcpListenerSocket(Server server, string myIPAddress, int myPort, int myMaxClients, int myBufferRSize, int myBufferWSize, int myBufferAlign, int myHeader)
 		{
 			Server = server;
-			try
-			{
-				// A failure at any step, such as IPAddress.Parse rejecting the address text or the
-				// port being taken, is thrown on to the caller.
-				SocketId = SocketSystem.BindSocket();
-				Status = true;
-				MaxClients = myMaxClients;
-				PacketHeader = (byte)myHeader;							//All handler objects.
-				AddressInfo = new IPEndPoint(IPAddress.Parse(myIPAddress), myPort);
-				BufferReadSize = myBufferRSize;							//All boundaries and settings.
-				BufferWriteSize = myBufferWSize;
-				BufferAlignment = myBufferAlign;
-				// The TcpListener is built from the port alone and listens on every local address;
-				// AddressInfo only records the parsed address.
-				ServerHandle = new TcpListener(myPort);					//Instances.
-				ClientList = new ConcurrentDictionary<long, TcpClientSocket>();
-				ServerHandle.Start();									//Begin hosting.
-				// Accepting runs on a pool thread, so the constructor returns as soon as the
-				// listener has started.
-				ThreadPool.QueueUserWorkItem(																	//Spawn a new thread to accept new connections..
-				(object myThread) => 
-				{ 
-					TcpAccept(); 
-				});
-			}
-			catch(Exception)
-			{
-				throw;
-			}
+			// A failure at any step, such as IPAddress.Parse rejecting the address text or the
+			// port being taken, is thrown on to the caller.
+			SocketId = SocketSystem.BindSocket();
+			Status = true;
+			MaxClients = myMaxClients;
+			PacketHeader = (byte)myHeader;							//All handler objects.
+			AddressInfo = new IPEndPoint(IPAddress.Parse(myIPAddress), myPort);
+			BufferReadSize = myBufferRSize;							//All boundaries and settings.
+			BufferWriteSize = myBufferWSize;
+			BufferAlignment = myBufferAlign;
+			// The TcpListener is built from the port alone and listens on every local address;
+			// AddressInfo only records the parsed address.
+			ServerHandle = new TcpListener(myPort);					//Instances.
+			ClientList = new ConcurrentDictionary<long, TcpClientSocket>();
+			ServerHandle.Start();									//Begin hosting.
+			// Accepting runs on a pool thread, so the constructor returns as soon as the
+			// listener has started.
+			ThreadPool.QueueUserWorkItem(																	//Spawn a new thread to accept new connections..
+			(object myThread) => 
+			{ 
+				TcpAccept(); 
+			});
 		}
 		
-		public async void TcpAccept()
+		public void TcpAccept()
 		{
 			while(Status)
 			{
@@ -166,7 +159,7 @@ namespace Server{
 			TcpListenerClose();
 		}
 
-		private async void ClientHandleCallback(Object state)
+		private void ClientHandleCallback(Object state)
 		{
 			if(!(state is TcpClientSocket)) return;
 			int AvailableBytes;
@@ -197,18 +190,18 @@ namespace Server{
 		//======================================
 
 		//The thread responsible for communication for a given TcpClientSocket.
-		public async void ClientHandle(TcpClientSocket myClient)
+		public void ClientHandle(TcpClientSocket myClient)
 		{
 			int AvailableBytes = 0;
 			// Milliseconds to sleep between ticks: Low 6, Medium 12, High 25, and 25 if
 			// LatencyMode matches none of them.
-			int handlingFrequency = 25;
+			int handlingInterval = 25;
 			//Determine the latency mode that this client handler will thread into:
 			switch(myClient.Server.LatencyMode)
 			{
-				case LMode.Low: handlingFrequency = 6; break;
-				case LMode.Medium: handlingFrequency = 12; break;
-				case LMode.High: handlingFrequency = 25; break;
+				case LMode.Low: handlingInterval = 6; break;
+				case LMode.Medium: handlingInterval = 12; break;
+				case LMode.High: handlingInterval = 25; break;
 			}
 			
 			Log.Info("Begun a client thread.");
@@ -256,7 +249,7 @@ namespace Server{
 					// command, by BrokenMessage or by TcpListenerClose.
 					while(myClient.Connected)
 					{
-						Thread.Sleep(handlingFrequency);
+						Thread.Sleep(handlingInterval);
 						// When the handle reports a drop, a single PacketHeader byte is tried,
 						// then Connected copies the handle's state, so the loop ends if the
 						// connection is really gone.
