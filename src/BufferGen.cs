@@ -69,11 +69,11 @@ namespace Server
             List<ByteBuffer> result = new List<ByteBuffer>();
             List<Player> sortedPlayers = new List<Player>();
 
-            foreach (Player loadingPlayer in server.Players.Values)
+            foreach (Player player in server.Players.Values)
             {
-                if (loadingPlayer.Room == room)
+                if (player.Room == room)
                 {
-                    sortedPlayers.Add(loadingPlayer);
+                    sortedPlayers.Add(player);
                 }
             }
 
@@ -94,7 +94,7 @@ namespace Server
 
             // Index of the first player in the current chunk; it advances by PlayersPerChunk after
             // each chunk.
-            int ServerIter = 0;
+            int chunkStart = 0;
             for (byte currentChunkNum = 0; currentChunkNum < TotalNumChunks; currentChunkNum++)
             {
                 ByteBuffer newBuffer = server.CreateBuffer();
@@ -102,31 +102,31 @@ namespace Server
                 // Chunk header: tag 3, then the total chunk count written twice (the second time
                 // through Writes8PlusSafety), then the chunk size, then this chunk's number.
                 newBuffer.Writeu8(3);
-                newBuffer.Writeu8((byte)TotalNumChunks);
+                newBuffer.Writeu8(TotalNumChunks);
                 newBuffer.Writes8PlusSafety((sbyte)TotalNumChunks);
                 newBuffer.Writeu8((byte)PlayersPerChunk);
                 newBuffer.Writeu8(currentChunkNum);
 
                 // The last chunk may be short: with 7 players at 3 per chunk, the third chunk
                 // starts at 6 and 6 + 3 > 7, so its count is 7 - 6 = 1.
-                if (ServerIter + PlayersPerChunk > sortedPlayers.Count)
+                if (chunkStart + PlayersPerChunk > sortedPlayers.Count)
                 {
-                    newBuffer.Writeu8((byte)(sortedPlayers.Count - ServerIter));
+                    newBuffer.Writeu8((byte)(sortedPlayers.Count - chunkStart));
                 }
                 else
                 {
-                    newBuffer.Writeu8((byte)(PlayersPerChunk));
+                    newBuffer.Writeu8((byte)PlayersPerChunk);
                 }
 
                 // Each entry is the player's 32-bit Id followed by the nickname; Math.Min stops
                 // the loop at the end of the list for a short last chunk.
-                for (int k = ServerIter; k < Math.Min(sortedPlayers.Count, ServerIter + PlayersPerChunk); k++)
+                for (int k = chunkStart; k < Math.Min(sortedPlayers.Count, chunkStart + PlayersPerChunk); k++)
                 {
                     newBuffer.Writes32(sortedPlayers[k].Id);
                     newBuffer.WriteStr2(sortedPlayers[k].Nickname);
                 }
                 result.Add(newBuffer);
-                ServerIter += PlayersPerChunk;
+                chunkStart += PlayersPerChunk;
             }
 
             return result;
@@ -139,9 +139,7 @@ namespace Server
         public static List<ByteBuffer> RoomsUpdate(Server server, int RoomsPerChunk)
         {
             List<ByteBuffer> result = new List<ByteBuffer>();
-            List<Room> sortedRooms = new List<Room>();
-
-            sortedRooms = new List<Room>(server.Rooms.Values);
+            List<Room> sortedRooms = new List<Room>(server.Rooms.Values);
 
             sortedRooms.Sort(delegate (Room a, Room b)
             {
@@ -156,28 +154,28 @@ namespace Server
                 Log.Warn("The number of rooms divided by rooms per chunk exceeds 255");
             }
 
-            int l = 0;
+            int chunkStart = 0;
             for (byte currentChunkNum = 0; currentChunkNum < TotalNumChunks; currentChunkNum++)
             {
                 ByteBuffer newBuffer = server.CreateBuffer();
 
                 newBuffer.Writeu8(4);
-                newBuffer.Writeu8((byte)TotalNumChunks);
+                newBuffer.Writeu8(TotalNumChunks);
                 newBuffer.Writeu8((byte)RoomsPerChunk);
                 newBuffer.Writeu8(currentChunkNum);
 
                 // Same short-last-chunk rule as PlayersUpdate: 5 rooms at 2 per chunk give counts
                 // of 2, 2 and 1.
-                if (l + RoomsPerChunk > sortedRooms.Count)
+                if (chunkStart + RoomsPerChunk > sortedRooms.Count)
                 {
-                    newBuffer.Writeu8((byte)(sortedRooms.Count - l));
+                    newBuffer.Writeu8((byte)(sortedRooms.Count - chunkStart));
                 }
                 else
                 {
-                    newBuffer.Writeu8((byte)(RoomsPerChunk));
+                    newBuffer.Writeu8((byte)RoomsPerChunk);
                 }
 
-                for (int j = l; j < Math.Min(sortedRooms.Count, l + RoomsPerChunk); j++)
+                for (int j = chunkStart; j < Math.Min(sortedRooms.Count, chunkStart + RoomsPerChunk); j++)
                 {
                     // Entry layout: Id, name, creator, joinable flag, type, ruleset, password
                     // flag, current player count and maximum player count.
@@ -197,7 +195,7 @@ namespace Server
                     }
 
                     newBuffer.Writeu8((byte)sortedRooms[j].Type);
-                    newBuffer.Writeu8((byte)sortedRooms[j].Settings.ruleset);
+                    newBuffer.Writeu8(sortedRooms[j].Settings.ruleset);
 
                     // Writes 1 whenever Password is anything other than the empty string, null
                     // included.
@@ -216,7 +214,7 @@ namespace Server
                     newBuffer.Writeu8((byte)sortedRooms[j].MaxPlayers);
                 }
                 result.Add(newBuffer);
-                l += RoomsPerChunk;
+                chunkStart += RoomsPerChunk;
             }
 
             return result;
