@@ -21,7 +21,7 @@ namespace Server
         {
             var time = ClockTimer.RunTime.ElapsedMilliseconds;
 
-            CmdLog.Add("Time(" + time + ") :: " + myLog.ToString());
+            CmdLog.Add("Time(" + time + ") :: " + myLog);
             if (CmdLog.Count >= 100)
                 CmdLog.RemoveAt(0);
         }

@@ -21,7 +21,7 @@ namespace Server
 	{
 		static void Main(string[] args)
 		{
-			Log.Info2("Power Bomberman Server " + (Assembly.GetExecutingAssembly().GetName().Version).ToString());
+			Log.Info2("Power Bomberman Server " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
 			Log.Info("2022 BRAVILIN");
 			Log.Blank();
 
@@ -35,10 +35,10 @@ namespace Server
 			LMode sLatencyMode = LMode.Low;
 
 			//Twiddle variables.
-			int sClBuffer = 128 * 1024;
-			// Sizes passed to Server: 131072 bytes for the client buffers and 8192 bytes for the
-			// alignment.
-			int sTcpAlignment = 8 * 1024;
+			int sReadBuffer = 128 * 1024;
+			// Sizes passed to Server: 131072 bytes for the client read buffers and 8192 bytes for
+			// the write buffers.
+			int sWriteBuffer = 8 * 1024;
 			
 			//We read any settings from the config file, otherwise we write a new default config file.
 			FileIniDataParser parser = new FileIniDataParser();
@@ -121,9 +121,9 @@ namespace Server
 			Console.OutputEncoding = Encoding.UTF8;
 			Log.Info2("Loaded parameters:");
 			Log.Info(String.Format("- Server Name: {0}", sName));
-			Log.Info(String.Format("- Listener Port: {0}", sPort.ToString()));
-			Log.Info(String.Format("- Max number of Clients: {0}", sMaxClients.ToString()));
-			Log.Info(String.Format("- Max number of Rooms: {0}", sMaxRooms.ToString()));
+			Log.Info(String.Format("- Listener Port: {0}", sPort));
+			Log.Info(String.Format("- Max number of Clients: {0}", sMaxClients));
+			Log.Info(String.Format("- Max number of Rooms: {0}", sMaxRooms));
 			switch(sLatencyMode)
 			{
 				case LMode.Low: Log.Info("- Latency Mode: Low"); break;
@@ -134,7 +134,7 @@ namespace Server
 
 			ClockTimer.RecordRunTime();
 			Log.Info3("Operation started");
-			Server server = new Server(sName, sIpAddress, sPort, sMaxClients, sMaxRooms, sLatencyMode, sClBuffer, sTcpAlignment);
+			Server server = new Server(sName, sIpAddress, sPort, sMaxClients, sMaxRooms, sLatencyMode, sReadBuffer, sWriteBuffer);
 			Log.Blank();
 			Log.Info2("Supported versions:");
 			foreach(string v in server.SupportedVersions) Log.Info(string.Format("- {0}", v));
@@ -146,7 +146,7 @@ namespace Server
 				server.Close();
 				ClockTimer.StopRunTime();
 				Log.Info3("Operation finished");
-				Log.Info(String.Format("Running time: {0}", ClockTimer.GetRunTime().ToString()));
+				Log.Info(String.Format("Running time: {0}", ClockTimer.GetRunTime()));
 				return;
 			}
 			
@@ -327,7 +327,7 @@ namespace Server
 			//Give the listener a moment to close before finishing.
 			System.Threading.Thread.Sleep(1000);
 			Log.Info3("Operation finished");
-			Log.Info(String.Format("Running time: {0}", ClockTimer.GetRunTime().ToString()));
+			Log.Info(String.Format("Running time: {0}", ClockTimer.GetRunTime()));
 		}
 	}
 }

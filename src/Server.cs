@@ -56,7 +56,7 @@ namespace Server
 			}
 			catch(Exception e) {
 				Log.Fatal("Failed to initialize the listener socket.");
-				Log.Info("Reason: " + e.Message.ToString());
+				Log.Info("Reason: " + e.Message);
 				Listener = null;
 			}
 
