@@ -311,12 +311,10 @@ namespace Server
 
         public bool EveryoneReady()
         {
-            int playerCount = 0;
             for (int j = 0; j < MAX_PLAYERS; j++)
             {
                 if (Players[j] != null)
                 {
-                    playerCount++;
                     if (Players[j].Ready == false)
                         return false;
                 }
@@ -326,12 +324,10 @@ namespace Server
 
         public bool EveryoneIntermissionReady()
         {
-            int playerCount = 0;
             for (int j = 0; j < MAX_PLAYERS; j++)
             {
                 if (Players[j] != null && Members.ContainsKey(Players[j].Id))
                 {
-                    playerCount++;
                     if (!Players[j].IntermissionReady)
                         return false;
                 }
